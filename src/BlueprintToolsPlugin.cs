@@ -763,14 +763,14 @@ namespace DSPBlueprintTools
             }
 
             // 3) 累计总长度；不超过上限则原样输出
-            Vector3 sp = P(start), ep = P2(start);
+            Vector3 sp = P(chain[0]), ep = P2(chain[0]);
             Vector3 seg = ep - sp;
 
             // 总长
             float total = 0f;
             foreach (var b in chain) total += BeltLen(b);
 
-            // Chains already within the limit, or with a zero-length start belt, are passed
+            // Chains already within the limit, or with a zero-length head belt, are passed
             // through unchanged.
             if (seg.sqrMagnitude < 0.00000001f || total <= maxLen)
             {
