@@ -21,6 +21,21 @@ public class BeltAndAnalysisTests : HostTest
     }
 
     [Fact]
+    public void LimitNarrowsTowardsThePolesAtHeight()
+    {
+        var belts = Chain(10, 1f);
+        foreach (var b in belts) b.localOffset_z = b.localOffset_z2 = 20;
+        var bp = Bp(belts);
+        var host = Loaded(bp);
+        host.Do("click 传送带最长化");
+        Assert.Equal(7, Current(host).buildings.Length);
+        bp.areas[0].tropicAnchor = 250;
+        host = Loaded(bp);
+        host.Do("click 传送带最长化");
+        Assert.StartsWith("传送带最长化完成：10 段 → 10 段", Status);
+    }
+
+    [Fact]
     public void FixedLimitIsUsedWhenAutoFitIsOff()
     {
         var host = Loaded(Bp(Chain(10, 1f)));

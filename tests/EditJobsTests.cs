@@ -126,6 +126,12 @@ public class EditJobsTests : HostTest
         Assert.Equal("批量替换完成：2 个建筑从 ID 2303 替换为 2304" + Confirm, Status);
         Assert.Equal(new[] { (2304, 22), (2304, 22), (2001, 1) }, Current(host).buildings.Select(b => ((int)b.itemId, (int)b.modelIndex)));
 
+        host.Do("type 原建筑ID = 2304");
+        host.Do("type 替换为ID = 1234");
+        host.Do("click 批量替换建筑型号");
+        Assert.StartsWith("替换异常：", Status);
+        Assert.Equal(2304, Current(host).buildings[0].itemId);
+
         host.Do("type 替换为ID = x");
         host.Do("click 批量替换建筑型号");
         Assert.Equal("输入格式错误（建筑 ID 需为整数，如 2001 分拣器）", Status);
