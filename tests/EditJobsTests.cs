@@ -70,8 +70,7 @@ public class EditJobsTests : HostTest
         host.Do("type Z 偏移(高度) = -1");
         host.Do("click 偏移（净偏移 = 偏移量 × 数量）");
         Assert.Equal("坐标偏移完成：(0.5000, 0.0000, -1.0000) × 3" + Confirm, Status);
-        var b = Current(host).buildings[0];
-        Assert.Equal(new[] { 2.5f, 2f, 0f, 2.5f, 2f, 0f }, new[] { b.localOffset_x, b.localOffset_y, b.localOffset_z, b.localOffset_x2, b.localOffset_y2, b.localOffset_z2 });
+        Assert.Equal(new[] { 2.5f, 2f, 0f, 2.5f, 2f, 0f }, Offsets(Current(host).buildings[0]));
 
         host.Do("type 重复数量 = 0");
         host.Do("click 偏移（净偏移 = 偏移量 × 数量）");
@@ -113,7 +112,8 @@ public class EditJobsTests : HostTest
         host.Do("click 应用缩放/旋转");
         Assert.Equal("线性变换完成：缩放(2.0000, 1.0000, 3.0000)，旋转 90.0000°" + Confirm, Status);
         var b = Current(host).buildings[0];
-        Assert.Equal(new[] { 0f, -2f, 3f, 0f, -1f, 3f, 90f }, new[] { b.localOffset_x, b.localOffset_y, b.localOffset_z, b.localOffset_x2, b.localOffset_y2, b.localOffset_z2, b.yaw });
+        Assert.Equal(new[] { 0f, -2f, 3f, 0f, -1f, 3f }, Offsets(b));
+        Assert.Equal(90f, b.yaw);
     }
 
     [Fact]

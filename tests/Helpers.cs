@@ -53,6 +53,9 @@ public abstract class HostTest
         => new BlueprintBuilding { itemId = item, modelIndex = model, localOffset_x = x, localOffset_y = y, localOffset_z = z,
             localOffset_x2 = x2, localOffset_y2 = y2, localOffset_z2 = z, recipeId = recipe, parameters = parameters };
 
+    protected static float[] Offsets(BlueprintBuilding b)
+        => new[] { b.localOffset_x, b.localOffset_y, b.localOffset_z, b.localOffset_x2, b.localOffset_y2, b.localOffset_z2 };
+
     /// <summary>n belts of item 2001, each len long, end to end along X from 0, linked in order.</summary>
     protected static BlueprintBuilding[] Chain(int n, float len)
     {
