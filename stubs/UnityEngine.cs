@@ -133,7 +133,7 @@ namespace UnityEngine
             copy.components.Clear();
             foreach (var c in original.components)
             {
-                var cc = (Component)c.MemberwiseCopy();
+                var cc = (Component)c.MemberwiseClone();
                 cc.gameObject = copy;
                 copy.components.Add(cc);
             }
@@ -141,7 +141,6 @@ namespace UnityEngine
             copy.SetActive(original.activeSelf);
             return copy;
         }
-        internal object MemberwiseCopy() => MemberwiseClone();
     }
 
     public sealed class GameObject : Object
