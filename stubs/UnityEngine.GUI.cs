@@ -116,7 +116,7 @@ namespace UnityEngine
     /// </summary>
     public static class Headless
     {
-        public const float FrameStep = 0.1f;
+        public const float FrameStep = 0.5f;
         /// <summary>Keys held and pressed in the next frame, let go after it.</summary>
         public static readonly HashSet<KeyCode> Keys = new HashSet<KeyCode>();
         /// <summary>A click queued for the next frame: a button or toolbar caption and which of its repeats (1 = the first).</summary>
