@@ -48,7 +48,7 @@ namespace UnityEngine
 
         private static void Draw(string text)
         {
-            if (_horizontal) Headless.WindowLines[Headless.WindowLines.Count - 1] += (Headless.WindowLines[^1].Length > 0 ? "  " : "") + text;
+            if (_horizontal) Headless.WindowLines[^1] += (Headless.WindowLines[^1].Length > 0 ? "  " : "") + text;
             else Headless.WindowLines.Add(text);
         }
 
