@@ -421,12 +421,15 @@ namespace DSPBlueprintTools
                 if (string.IsNullOrEmpty(s)) { _status = "剪贴板为空"; return; }
                 var bp = BlueprintData.CreateNew();
                 var err = bp.FromBase64String(s.Trim());
-                // On failure the working blueprint is cleared but _bpOriginal is left untouched.
+                // On failure the working blueprint is cleared, with its belt line and analysis, but
+                // _bpOriginal is left untouched.
                 if (err != BlueprintDataIOError.OK || bp.buildings == null)
                 {
                     _status = "读取失败：" + err;
                     _bp = null;
                     _bpDesc = "(未载入蓝图)";
+                    _beltStat = "";
+                    _analysisLines.Clear();
                     return;
                 }
                 _bp = bp;
@@ -596,7 +599,7 @@ namespace DSPBlueprintTools
 
         // ============================================================ 传送带合并最长化 ============================================================
 
-        /// <summary>传送带单段长度合并为最长化、省带子；合并仅合并端点重叠的连续带子，分岔/汇入/合并点会自动切段。</summary>
+        /// <summary>传送带单段长度合并为最长化、省带子；合并仅合并端点重叠的连续带子，分岔/汇入/合并点与拐弯处会自动切段。</summary>
         private void DoBeltMerge()
         {
             if (!RequireBlueprint()) return;
@@ -614,6 +617,14 @@ namespace DSPBlueprintTools
                 if (belts.Count == 0) { _status = "蓝图中没有传送带（ itemId=2001 ）"; return; }
 
                 var used = new HashSet<BlueprintBuilding>();
+                var replaced = new Dictionary<BlueprintBuilding, BlueprintBuilding>();   // 被合并掉的带子 → 替代它的带子
+                // 被单向接入的带子（分拣器、侧面汇入的带子指向它，它却不指回去）
+                var linkedIn = new HashSet<BlueprintBuilding>();
+                foreach (var b in working.buildings)
+                {
+                    if (b.outputObj != null && b.outputObj.inputObj != b) linkedIn.Add(b.outputObj);
+                    if (b.inputObj != null && b.inputObj.outputObj != b) linkedIn.Add(b.inputObj);
+                }
                 var kept = new List<BlueprintBuilding>();
                 var areaLatRad = new Dictionary<int, float>();
                 if (working.areas != null)
@@ -651,7 +662,7 @@ namespace DSPBlueprintTools
                     if (!_autoBeltLatEntry.Value) limit = maxLen;
                     // 合并结果的单段长度不超过蓝图里原有的最长一段
                     if (hasPreexisting) limit = Math.Min(limit, fleetMax);
-                    MergeBeltChain(start, belts, byPos, used, limit, kept);
+                    MergeBeltChain(start, belts, byPos, used, limit, kept, replaced, linkedIn);
                 }
 
                 // Non-belts come first and rebuilt belts after. Indices are renumbered to match
@@ -660,6 +671,12 @@ namespace DSPBlueprintTools
                 others.CopyTo(newArr, 0);
                 kept.CopyTo(newArr, others.Count);
                 for (int i = 0; i < newArr.Length; i++) newArr[i].index = i;
+                // 仍指向被合并掉的带子的建筑（上下游带子、分拣器）改接到替代它的带子
+                foreach (var b in newArr)
+                {
+                    if (b.inputObj != null && replaced.TryGetValue(b.inputObj, out var ni)) b.inputObj = ni;
+                    if (b.outputObj != null && replaced.TryGetValue(b.outputObj, out var no)) b.outputObj = no;
+                }
                 working.buildings = newArr;
 
                 int saved = belts.Count - kept.Count;
@@ -711,7 +728,7 @@ namespace DSPBlueprintTools
         }
 
         /// <summary>收集与 start 相连的带子链条并按上限重新分段；"逐格存储"的带子交给 MergePerCellChain。</summary>
-        private void MergeBeltChain(BlueprintBuilding start, List<BlueprintBuilding> belts, Dictionary<long, BlueprintBuilding> byPos, HashSet<BlueprintBuilding> used, float maxLen, List<BlueprintBuilding> output)
+        private void MergeBeltChain(BlueprintBuilding start, List<BlueprintBuilding> belts, Dictionary<long, BlueprintBuilding> byPos, HashSet<BlueprintBuilding> used, float maxLen, List<BlueprintBuilding> output, Dictionary<BlueprintBuilding, BlueprintBuilding> replaced, HashSet<BlueprintBuilding> linkedIn)
         {
             // "逐格存储"的带子：长度为零，按格坐标找相邻带子
             bool perCell = BeltLen(start) < 0.0001f;
@@ -736,8 +753,10 @@ namespace DSPBlueprintTools
                     var nx = cur.outputObj;
                     if (nx == null || !IsBelt(nx) || used.Contains(nx)) break;
                     // Links count as continuous only if the ends meet within 0.02 (squared
-                    // distance 0.0004). Branches and merges usually fail this and split the chain.
+                    // distance 0.0004). Branches and merges usually fail this and split the chain;
+                    // so does a belt pointing another way, as merged segments are laid straight.
                     if ((P(nx) - P2(cur)).sqrMagnitude > 0.0004f) break; // 端点不重叠（分支/汇流）则切段
+                    if ((Dir(nx) - Dir(start)).sqrMagnitude > 0.0004f) break; // 方向改变（拐弯）则切段
                     chain.Add(nx);
                     used.Add(nx);
                     cur = nx;
@@ -749,6 +768,7 @@ namespace DSPBlueprintTools
                     var nx = cur.inputObj;
                     if (nx == null || !IsBelt(nx) || used.Contains(nx)) break;
                     if ((P(cur) - P2(nx)).sqrMagnitude > 0.0004f) break;
+                    if ((Dir(nx) - Dir(start)).sqrMagnitude > 0.0004f) break;
                     chain.Insert(0, nx);
                     used.Add(nx);
                     cur = nx;
@@ -758,7 +778,7 @@ namespace DSPBlueprintTools
             // 2) 逐格存储的带子按格合并
             if (perCell)
             {
-                MergePerCellChain(chain, maxLen, output);
+                MergePerCellChain(chain, maxLen, output, replaced, linkedIn);
                 return;
             }
 
@@ -797,8 +817,8 @@ namespace DSPBlueprintTools
             for (int s = 0; s < segCount; s++)
             {
                 int len = baseHalves + (s < rem ? 1 : 0);
-                // Style (item, model, rotation, filter) comes from the original belt at the same
-                // relative position along the chain. The index is clamped to the last element.
+                // Style (item, model, rotation, filter, parameters) comes from the original belt at the
+                // same relative position along the chain. The index is clamped to the last element.
                 var refBelt = chain[Math.Min((int)((double)acc / totalHalves * chain.Count), chain.Count - 1)];
                 merged.Add(new BlueprintBuilding
                 {
@@ -806,19 +826,19 @@ namespace DSPBlueprintTools
                     localOffset_x = R4(sp.x + step.x * acc), localOffset_y = R4(sp.y + step.y * acc), localOffset_z = R4(sp.z + step.z * acc),
                     localOffset_x2 = R4(sp.x + step.x * (acc + len)), localOffset_y2 = R4(sp.y + step.y * (acc + len)), localOffset_z2 = R4(sp.z + step.z * (acc + len)),
                     pitch = refBelt.pitch, yaw = refBelt.yaw, tilt = refBelt.tilt,
-                    itemId = refBelt.itemId, modelIndex = refBelt.modelIndex, filterId = refBelt.filterId
+                    itemId = refBelt.itemId, modelIndex = refBelt.modelIndex, filterId = refBelt.filterId, parameters = refBelt.parameters
                 });
                 acc += len;
             }
 
             // New segments link in order; the outer ends reuse the old chain's first inputObj and
             // last outputObj.
-            Rechain(merged, chain);
+            Rechain(merged, chain, replaced);
             output.AddRange(merged);
         }
 
         /// <summary>合并逐格存储的直线带子：保留首尾与分支/汇入点，其间按不超过 maxLen 的等间距补点。</summary>
-        private void MergePerCellChain(List<BlueprintBuilding> chain, float maxLen, List<BlueprintBuilding> output)
+        private void MergePerCellChain(List<BlueprintBuilding> chain, float maxLen, List<BlueprintBuilding> output, Dictionary<BlueprintBuilding, BlueprintBuilding> replaced, HashSet<BlueprintBuilding> linkedIn)
         {
             int n = chain.Count;
             // Runs of fewer than 3 cells have nothing between their kept ends, so they are passed
@@ -834,14 +854,14 @@ namespace DSPBlueprintTools
             float step = dir.magnitude;             // 每格的世界长度
             Vector3 boom3 = dir.normalized;
 
-            // 必须保留的格：首尾，以及与链外带子相连的格
+            // 必须保留的格：首尾，以及与链外建筑相连的格（含链外单向接入它的分拣器、带子）
             var boomIdx = new HashSet<int> { 0, n - 1 };
             var chainSet = new HashSet<BlueprintBuilding>(chain);
             for (int i = 0; i < n; i++)
             {
                 var belt = chain[i];
                 if ((belt.inputObj != null && !chainSet.Contains(belt.inputObj)) ||
-                    (belt.outputObj != null && !chainSet.Contains(belt.outputObj)))
+                    (belt.outputObj != null && !chainSet.Contains(belt.outputObj)) || linkedIn.Contains(belt))
                     boomIdx.Add(i);
             }
             var sorted = boomIdx.OrderBy(x => x).ToList();
@@ -874,7 +894,7 @@ namespace DSPBlueprintTools
             }
             merged.Add(chain[n - 1]);
 
-            Rechain(merged, chain);
+            Rechain(merged, chain, replaced);
             output.AddRange(merged);
         }
 
@@ -906,6 +926,9 @@ namespace DSPBlueprintTools
                 while (true) { var nx = Neighbor(cur, -dd[0], -dd[1]); if (nx == null) break; run.Insert(0, nx); used.Add(nx); cur = nx; }
                 break;
             }
+            // The run is ordered along the grid direction; when its links flow the other way it is
+            // turned round, so Rechain keeps the flow.
+            if (run.Count > 1 && (run[0].inputObj == run[1] || run[1].outputObj == run[0])) run.Reverse();
             return run;
         }
 
@@ -922,8 +945,8 @@ namespace DSPBlueprintTools
             return ((long)(x2 + 40000) << 42) | ((long)(y2 + 40000) << 20) | (uint)(zi + 5000);
         }
 
-        /// <summary>新链条内顺序相连，首尾接回原链条外的带子。</summary>
-        private static void Rechain(List<BlueprintBuilding> kept, List<BlueprintBuilding> chain)
+        /// <summary>新链条内顺序相连，首尾接回原链条外的带子；被去掉的原带子记下替代它的新带子。</summary>
+        private static void Rechain(List<BlueprintBuilding> kept, List<BlueprintBuilding> chain, Dictionary<BlueprintBuilding, BlueprintBuilding> replaced)
         {
             // kept is linked in order. The first element takes chain[0]'s input and the last takes
             // the old tail's output.
@@ -933,10 +956,21 @@ namespace DSPBlueprintTools
                 kept[i].outputObj = i + 1 < kept.Count ? kept[i + 1] : chain[chain.Count - 1].outputObj;
                 kept[i].inputObj = i > 0 ? kept[i - 1] : chain[0].inputObj;
             }
+            // Both lists run along the chain from chain[0]'s start. An old belt that is gone is
+            // replaced by the last kept belt that starts at or before it, so that outside links to
+            // it can be moved there.
+            int k = 0;
+            foreach (var old in chain)
+            {
+                float d = (P(old) - P(chain[0])).magnitude + 0.001f;
+                while (k + 1 < kept.Count && (P(kept[k + 1]) - P(chain[0])).magnitude <= d) k++;
+                if (kept[k] != old) replaced[old] = kept[k];
+            }
         }
 
         private static Vector3 P(BlueprintBuilding b) { return new Vector3(b.localOffset_x, b.localOffset_y, b.localOffset_z); }
         private static Vector3 P2(BlueprintBuilding b) { return new Vector3(b.localOffset_x2, b.localOffset_y2, b.localOffset_z2); }
+        private static Vector3 Dir(BlueprintBuilding b) { return (P2(b) - P(b)).normalized; }
         private static void SetP(BlueprintBuilding b, Vector3 v) { b.localOffset_x = R4(v.x); b.localOffset_y = R4(v.y); b.localOffset_z = R4(v.z); }
         private static void SetP2(BlueprintBuilding b, Vector3 v) { b.localOffset_x2 = R4(v.x); b.localOffset_y2 = R4(v.y); b.localOffset_z2 = R4(v.z); }
         private static float BeltLen(BlueprintBuilding b) { return Vector3.Distance(P(b), P2(b)); }

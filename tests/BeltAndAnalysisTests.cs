@@ -57,18 +57,33 @@ public class BeltAndAnalysisTests : HostTest
     }
 
     [Fact]
-    public void ChainMetAfterItsHeadIsLaidFromTheHead()
+    public void ChainIsLaidFromItsHeadCutAtBendsAndRelinked()
     {
         var b = Chain(4, 1f);
         var host = Loaded(Bp(b[2], b[0], b[1], b[3]));
         host.Do("click 传送带最长化");
         Assert.Equal(new[] { 0f, 1.5f, 1.5f, 3f, 3f, 4f }, Ends(Current(host)));
+
+        // a belt turning into the head, one turning away at the tail, a sorter onto a middle belt
+        b = Chain(4, 1f);
+        var up = Bld(2001, 1, 0, -1, 0, 0);
+        var down = Bld(2001, 1, 4, 0, 4, 1);
+        var sorter = Bld(2011, 11, 2, 1, 2, 1);
+        (up.outputObj, b[0].inputObj, b[3].outputObj, down.inputObj, sorter.outputObj) = (b[0], up, down, b[3], b[2]);
+        host = Loaded(Bp(b.Append(up).Append(down).Append(sorter).ToArray()));
+        host.Do("click 传送带最长化");
+        var bp = Current(host);
+        Assert.Equal(new[] { 2f, 2f, 0f, 1.5f, 1.5f, 3f, 3f, 4f, 0f, 0f, 4f, 4f }, Ends(bp));
+        Assert.Same(bp.buildings[1], bp.buildings[4].outputObj);
+        Assert.Same(bp.buildings[3], bp.buildings[5].inputObj);
+        Assert.Same(bp.buildings[2], bp.buildings[0].outputObj);
     }
 
     [Fact]
     public void PerCellRunKeepsItsEndsAndTheCellLinkedOutside()
     {
-        var cells = Enumerable.Range(0, 11).Select(i => Bld(2001, 1, i * 0.5f, 0, i * 0.5f, 0)).ToArray();
+        BlueprintBuilding[] Cells() => Enumerable.Range(0, 11).Select(i => Bld(2001, 1, i * 0.5f, 0, i * 0.5f, 0)).ToArray();
+        var cells = Cells();
         for (int i = 0; i + 1 < 11; i++) { cells[i].outputObj = cells[i + 1]; cells[i + 1].inputObj = cells[i]; }
         var branch = Bld(2001, 1, 2.5f, 0.5f, 2.5f, 0.5f);
         branch.yaw = 90;
@@ -81,6 +96,18 @@ public class BeltAndAnalysisTests : HostTest
         Assert.Equal(new[] { 0f, 1.25f, 2.5f, 3.75f, 5f, 2.5f }, bp.buildings.Select(x => x.localOffset_x));
         Assert.Same(bp.buildings[2], bp.buildings[5].inputObj);
         Assert.Same(bp.buildings[4], bp.buildings[3].outputObj);
+
+        // a run flowing towards -X keeps its flow, and the cell a sorter puts onto
+        cells = Cells();
+        for (int i = 0; i + 1 < 11; i++) { cells[i + 1].outputObj = cells[i]; cells[i].inputObj = cells[i + 1]; }
+        var sorter = Bld(2011, 11, 2, 1, 2, 1);
+        sorter.outputObj = cells[4];
+        host = Loaded(Bp(cells.Append(sorter).ToArray()));
+        host.Do("click 传送带最长化");
+        bp = Current(host);
+        Assert.Equal(new[] { 2f, 5f, 3.5f, 2f, 1f, 0f }, bp.buildings.Select(x => x.localOffset_x));
+        Assert.Same(bp.buildings[2], bp.buildings[1].outputObj);
+        Assert.Same(bp.buildings[3], bp.buildings[0].outputObj);
 
         host = Loaded(Bp(Assembler(2303, 2, 0)));
         host.Do("click 传送带最长化");
