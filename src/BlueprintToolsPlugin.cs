@@ -960,10 +960,11 @@ namespace DSPBlueprintTools
             // replaced by the last kept belt that starts at or before it, so that outside links to
             // it can be moved there.
             int k = 0;
+            Vector3 head = P(chain[0]);
             foreach (var old in chain)
             {
-                float d = (P(old) - P(chain[0])).magnitude + 0.001f;
-                while (k + 1 < kept.Count && (P(kept[k + 1]) - P(chain[0])).magnitude <= d) k++;
+                float d = (P(old) - head).magnitude + 0.001f;
+                while (k + 1 < kept.Count && (P(kept[k + 1]) - head).magnitude <= d) k++;
                 if (kept[k] != old) replaced[old] = kept[k];
             }
         }
