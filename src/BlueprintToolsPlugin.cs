@@ -1033,14 +1033,14 @@ namespace DSPBlueprintTools
 
             foreach (var b in _bp.buildings)
             {
-                if (!counts.ContainsKey((int)b.itemId)) counts[(int)b.itemId] = 0;
+                if (!counts.ContainsKey(b.itemId)) counts[b.itemId] = 0;
                 counts[b.itemId]++;
-                if (!models.ContainsKey((int)b.itemId)) models[(int)b.itemId] = (int)b.modelIndex;
+                if (!models.ContainsKey(b.itemId)) models[b.itemId] = b.modelIndex;
 
                 if (IsBelt(b))
                 {
                     belts++;
-                    float wlen = Vector3.Distance(new UnityEngine.Vector3(b.localOffset_x, b.localOffset_y, b.localOffset_z), new UnityEngine.Vector3(b.localOffset_x2, b.localOffset_y2, b.localOffset_z2));
+                    float wlen = Vector3.Distance(new Vector3(b.localOffset_x, b.localOffset_y, b.localOffset_z), new Vector3(b.localOffset_x2, b.localOffset_y2, b.localOffset_z2));
                     if (wlen < 0.0001f) merged++;
                     if (wlen < minLen) minLen = wlen;
                     if (wlen > maxLen) maxLen = wlen;
@@ -1079,7 +1079,7 @@ namespace DSPBlueprintTools
                 var assemblerParameters = new Dictionary<int, bool>(); // recipeId → 是否"加速生产"（parameters[0] == 1）
                 foreach (var b in _bp.buildings)
                 {
-                    var model = LDB.models.Select((int)b.modelIndex);
+                    var model = LDB.models.Select(b.modelIndex);
                     var pd = model?.prefabDesc;
                     if (pd == null) continue;
                     if (pd.isBelt)
@@ -1087,7 +1087,7 @@ namespace DSPBlueprintTools
                         beltCount++;
                         // Belt capacity and name come from the first belt found. Mixed belt tiers
                         // are not told apart. beltSpeed × 6 gives items per second.
-                        if (beltCap < 0.01f) { beltCap = pd.beltSpeed * 6f; beltName = LDB.items.Select((int)b.itemId)?.name; }
+                        if (beltCap < 0.01f) { beltCap = pd.beltSpeed * 6f; beltName = LDB.items.Select(b.itemId)?.name; }
                     }
                     else if (pd.isInserter)
                     {
@@ -1122,7 +1122,7 @@ namespace DSPBlueprintTools
                     if (rp == null) continue;
                     bool acc = assemblerParameters.TryGetValue(kv.Key, out var ov) && ov;
                     // 每轮耗时（秒）
-                    double transform = rp.TimeSpend / 60.0 / Math.Max(0.01, (double)assemblerSpeeds[kv.Key]);
+                    double transform = rp.TimeSpend / 60.0 / Math.Max(0.01, assemblerSpeeds[kv.Key]);
                     // Speed-up mode shortens each round by the proliferator bonus (MK3: 1 s
                     // becomes 0.5 s). Otherwise the bonus multiplies outputs only, through
                     // sfBonus; inputs are never multiplied.
@@ -1130,9 +1130,8 @@ namespace DSPBlueprintTools
                     transform = Math.Max(0.01, transform);
                     double sfBonus = !acc && incBonus > 0f ? 1.0 + incBonus : 1.0;
                     double machineRatio = 60.0 / transform * kv.Value;  // 全部机器每分钟轮数
-                    string rname = rp.Name;
                     string incNote = _incTier == 0 ? "" : acc ? "［加速生产］" : "［额外产出］";
-                    _analysisLines.Add($"◇ {rname} × {kv.Value} 台{incNote}：每分钟 {machineRatio:F1} 轮");
+                    _analysisLines.Add($"◇ {rp.Name} × {kv.Value} 台{incNote}：每分钟 {machineRatio:F1} 轮");
                     // Results and Items are read as id/amount pairs; a trailing odd element is
                     // ignored.
                     for (int i = 0; i + 1 < rp.Results.Length; i += 2)
@@ -1244,6 +1243,6 @@ namespace DSPBlueprintTools
             return true;
         }
 
-        private static float R4(float v) { return (float)System.Math.Round(v, 4); }
+        private static float R4(float v) { return (float)Math.Round(v, 4); }
     }
 }
