@@ -626,14 +626,14 @@ namespace DSPBlueprintTools
                     if (b.inputObj != null && b.inputObj.outputObj != b) linkedIn.Add(b.inputObj);
                 }
                 var kept = new List<BlueprintBuilding>();
+                float planetRadius = 200f;
+                float maxWorldLen = 2.3022f;
+                int segmentCnt = 200;
+                float latRadPerGrid = BlueprintUtils.GetLatitudeRadPerGrid(segmentCnt);
                 var areaLatRad = new Dictionary<int, float>();
                 if (working.areas != null)
                     foreach (var area in working.areas)
-                        areaLatRad[area.index] = area.tropicAnchor * BlueprintUtils.GetLatitudeRadPerGrid(200);
-                float planetRadius = 200f;
-                float latRadPerGrid = BlueprintUtils.GetLatitudeRadPerGrid(200);
-                float maxWorldLen = 2.3022f;
-                int segmentCnt = 200;
+                        areaLatRad[area.index] = area.tropicAnchor * latRadPerGrid;
 
                 // 上限上界：蓝图里原有的最长一段传送带
                 float fleetMax = 0f;
