@@ -852,19 +852,19 @@ namespace DSPBlueprintTools
             if (dir.sqrMagnitude < 0.000001f) { output.AddRange(chain); return; }
 
             float step = dir.magnitude;             // 每格的世界长度
-            Vector3 boom3 = dir.normalized;
+            Vector3 unitDir = dir.normalized;
 
             // 必须保留的格：首尾，以及与链外建筑相连的格（含链外单向接入它的分拣器、带子）
-            var boomIdx = new HashSet<int> { 0, n - 1 };
+            var keepIdx = new HashSet<int> { 0, n - 1 };
             var chainSet = new HashSet<BlueprintBuilding>(chain);
             for (int i = 0; i < n; i++)
             {
                 var belt = chain[i];
                 if ((belt.inputObj != null && !chainSet.Contains(belt.inputObj)) ||
                     (belt.outputObj != null && !chainSet.Contains(belt.outputObj)) || linkedIn.Contains(belt))
-                    boomIdx.Add(i);
+                    keepIdx.Add(i);
             }
-            var sorted = boomIdx.OrderBy(x => x).ToList();
+            var sorted = keepIdx.OrderBy(x => x).ToList();
 
             var merged = new List<BlueprintBuilding>();
             for (int s = 0; s < sorted.Count - 1; s++)
@@ -883,7 +883,7 @@ namespace DSPBlueprintTools
                 {
                     double posD = spacing * k;
                     int cIdx = (int)Math.Round(posD / step);
-                    var mid = P(chain[start]) + boom3 * (float)posD;
+                    var mid = P(chain[start]) + unitDir * (float)posD;
                     var newB = CloneBelt(chain[start + cIdx]);
                     // Inserted points get both endpoints equal, so they stay zero-length per-cell
                     // belts like the rest of the run.
