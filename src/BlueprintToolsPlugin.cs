@@ -636,16 +636,16 @@ namespace DSPBlueprintTools
                         areaLatRad[area.index] = area.tropicAnchor * latRadPerGrid;
 
                 // 上限上界：蓝图里原有的最长一段传送带
-                float fleetMax = 0f;
+                float longestBelt = 0f;
                 foreach (var b in belts)
                 {
-                    float fl = Vector3.Distance(new Vector3(b.localOffset_x, b.localOffset_y, b.localOffset_z), new Vector3(b.localOffset_x2, b.localOffset_y2, b.localOffset_z2));
-                    if (fl > fleetMax) fleetMax = fl;
+                    float len = Vector3.Distance(new Vector3(b.localOffset_x, b.localOffset_y, b.localOffset_z), new Vector3(b.localOffset_x2, b.localOffset_y2, b.localOffset_z2));
+                    if (len > longestBelt) longestBelt = len;
                 }
                 // If any belt is longer than 1.05, the blueprint already contains merged belts.
                 // Their longest length then caps every new segment as a value known to be
                 // placeable.
-                bool hasPreexisting = fleetMax > 1.05f;
+                bool hasPreexisting = longestBelt > 1.05f;
 
                 // 按格坐标给"逐格存储"的带子建索引
                 Dictionary<long, BlueprintBuilding> byPos = new Dictionary<long, BlueprintBuilding>();
@@ -661,7 +661,7 @@ namespace DSPBlueprintTools
                     float limit = ComputeBeltLimit(start, areaLatRad, latRadPerGrid, maxWorldLen, segmentCnt, planetRadius);
                     if (!_autoBeltLatEntry.Value) limit = maxLen;
                     // 合并结果的单段长度不超过蓝图里原有的最长一段
-                    if (hasPreexisting) limit = Math.Min(limit, fleetMax);
+                    if (hasPreexisting) limit = Math.Min(limit, longestBelt);
                     MergeBeltChain(start, belts, byPos, used, limit, kept, replaced, linkedIn);
                 }
 
@@ -680,7 +680,7 @@ namespace DSPBlueprintTools
                 working.buildings = newArr;
 
                 int saved = belts.Count - kept.Count;
-                Commit(working, $"传送带最长化完成：{belts.Count} 段 → {kept.Count} 段，省下 {saved} 段带子" + (hasPreexisting ? $"（按探测上限 {fleetMax:F4}）" : "（按纬度/高度自适应）"));
+                Commit(working, $"传送带最长化完成：{belts.Count} 段 → {kept.Count} 段，省下 {saved} 段带子" + (hasPreexisting ? $"（按探测上限 {longestBelt:F4}）" : "（按纬度/高度自适应）"));
             }
             catch (Exception e) { _status = "传送带合并异常：" + e.Message; }
         }
@@ -707,20 +707,20 @@ namespace DSPBlueprintTools
                 // 该高度下纬向、经向每格的长度
                 float h = 0.2f + (4f / 3f) * Math.Max(0f, b.localOffset_z);
                 float R = planetRadius + h;
-                float latRad = R * latRadPerGrid;
-                float lonRad = R * BlueprintUtils.GetLongitudeRadPerGrid(lat, segmentCnt);
+                float latGridLen = R * latRadPerGrid;
+                float lonGridLen = R * BlueprintUtils.GetLongitudeRadPerGrid(lat, segmentCnt);
 
                 // 按方向混合经向与纬向每格长度
                 float ax = dx / flat, ay = dy / flat;
                 // Per-grid world length along the belt's direction, mixing the longitude length
                 // (X) and latitude length (Y) by the direction's squared components.
-                float maxRad = (float)Math.Sqrt(ax * ax * lonRad * lonRad + ay * ay * latRad * latRad);
-                if (maxRad < 0.0001f) return 1.8f;
+                float gridLen = (float)Math.Sqrt(ax * ax * lonGridLen * lonGridLen + ay * ay * latGridLen * latGridLen);
+                if (gridLen < 0.0001f) return 1.8f;
 
                 // The grid-unit limit is the fixed world length divided by world length per grid.
                 // Where grids are wider, the limit in grid units shrinks. It is clamped to at
                 // least 1 and rounded to 4 decimals.
-                float limit = maxWorldLen / maxRad;
+                float limit = maxWorldLen / gridLen;
                 if (float.IsNaN(limit) || limit < 1f) limit = 1f;
                 return (float)Math.Round(limit, 4);
             }
