@@ -1026,7 +1026,7 @@ namespace DSPBlueprintTools
 
             // Zero-length belts count as per-cell storage. When every belt is zero-length, the
             // status reports per-cell mode instead of a length range.
-            int belts = 0, merged = 0;   // 传送带段数 & 首尾重合段数
+            int belts = 0, zeroLength = 0;   // 传送带段数 & 首尾重合段数
             float minLen = float.MaxValue, maxLen = 0f;
             var counts = new Dictionary<int, int>();   // 蓝图物品ID分布，用于探测传送带
             var models = new Dictionary<int, int>();   // 物品ID对应的模型
@@ -1041,7 +1041,7 @@ namespace DSPBlueprintTools
                 {
                     belts++;
                     float wlen = Vector3.Distance(new Vector3(b.localOffset_x, b.localOffset_y, b.localOffset_z), new Vector3(b.localOffset_x2, b.localOffset_y2, b.localOffset_z2));
-                    if (wlen < 0.0001f) merged++;
+                    if (wlen < 0.0001f) zeroLength++;
                     if (wlen < minLen) minLen = wlen;
                     if (wlen > maxLen) maxLen = wlen;
                 }
@@ -1056,9 +1056,9 @@ namespace DSPBlueprintTools
 
             var keys = counts.OrderBy(p => p.Key).Select(p => p.Key + "×" + p.Value).ToList();
             if (belts > 0)
-                _beltStat = merged == belts
+                _beltStat = zeroLength == belts
                     ? $"探测到传送带 {belts} 段（逐格存储，方向由朝向决定）"
-                    : $"探测到传送带 {belts} 段，长度 {minLen:F4} ~ {maxLen:F4}（其中首尾重合 {merged} 段）";
+                    : $"探测到传送带 {belts} 段，长度 {minLen:F4} ~ {maxLen:F4}（其中首尾重合 {zeroLength} 段）";
             else
                 _beltStat = "未探测到传送带；蓝图物品ID分布: " + string.Join(", ", keys);
             BuildAnalysis();
@@ -1076,7 +1076,7 @@ namespace DSPBlueprintTools
                 float inserterSpeed = 0f;
                 var groups = new Dictionary<int, int>();               // recipeId → 机器台数
                 var assemblerSpeeds = new Dictionary<int, float>();    // recipeId → 机器速度倍率
-                var assemblerParameters = new Dictionary<int, bool>(); // recipeId → 是否"加速生产"（parameters[0] == 1）
+                var assemblerSpeedUp = new Dictionary<int, bool>();    // recipeId → 是否"加速生产"（parameters[0] == 1）
                 foreach (var b in _bp.buildings)
                 {
                     var model = LDB.models.Select(b.modelIndex);
@@ -1101,7 +1101,7 @@ namespace DSPBlueprintTools
                         // Machines are grouped by recipe. Speed and the speed-up flag come from
                         // the first machine seen for that recipe.
                         if (!groups.ContainsKey(b.recipeId)) { groups[b.recipeId] = 0; assemblerSpeeds[b.recipeId] = pd.assemblerSpeed / 10000f;
-                            assemblerParameters[b.recipeId] = b.parameters != null && b.parameters.Length > 0 && b.parameters[0] == 1; }
+                            assemblerSpeedUp[b.recipeId] = b.parameters != null && b.parameters.Length > 0 && b.parameters[0] == 1; }
                         groups[b.recipeId]++;
                     }
                 }
@@ -1120,29 +1120,29 @@ namespace DSPBlueprintTools
                 {
                     RecipeProto rp = LDB.recipes.Select(kv.Key);
                     if (rp == null) continue;
-                    bool acc = assemblerParameters.TryGetValue(kv.Key, out var ov) && ov;
+                    bool speedUp = assemblerSpeedUp.TryGetValue(kv.Key, out var on) && on;
                     // 每轮耗时（秒）
-                    double transform = rp.TimeSpend / 60.0 / Math.Max(0.01, assemblerSpeeds[kv.Key]);
+                    double roundSeconds = rp.TimeSpend / 60.0 / Math.Max(0.01, assemblerSpeeds[kv.Key]);
                     // Speed-up mode shortens each round by the proliferator bonus (MK3: 1 s
                     // becomes 0.5 s). Otherwise the bonus multiplies outputs only, through
-                    // sfBonus; inputs are never multiplied.
-                    if (acc && incBonus > 0f) transform /= 1.0 + incBonus;
-                    transform = Math.Max(0.01, transform);
-                    double sfBonus = !acc && incBonus > 0f ? 1.0 + incBonus : 1.0;
-                    double machineRatio = 60.0 / transform * kv.Value;  // 全部机器每分钟轮数
-                    string incNote = _incTier == 0 ? "" : acc ? "［加速生产］" : "［额外产出］";
-                    _analysisLines.Add($"◇ {rp.Name} × {kv.Value} 台{incNote}：每分钟 {machineRatio:F1} 轮");
+                    // outputBonus; inputs are never multiplied.
+                    if (speedUp && incBonus > 0f) roundSeconds /= 1.0 + incBonus;
+                    roundSeconds = Math.Max(0.01, roundSeconds);
+                    double outputBonus = !speedUp && incBonus > 0f ? 1.0 + incBonus : 1.0;
+                    double roundsPerMinute = 60.0 / roundSeconds * kv.Value;  // 全部机器每分钟轮数
+                    string incNote = _incTier == 0 ? "" : speedUp ? "［加速生产］" : "［额外产出］";
+                    _analysisLines.Add($"◇ {rp.Name} × {kv.Value} 台{incNote}：每分钟 {roundsPerMinute:F1} 轮");
                     // Results and Items are read as id/amount pairs; a trailing odd element is
                     // ignored.
                     for (int i = 0; i + 1 < rp.Results.Length; i += 2)
                     {
-                        double allAmount = rp.Results[i + 1] * machineRatio * sfBonus;
+                        double allAmount = rp.Results[i + 1] * roundsPerMinute * outputBonus;
                         outputs[rp.Results[i]] = outputs.GetValueOrDefault(rp.Results[i]) + allAmount;
                         _analysisLines.Add($"    产出 {ItemName(rp.Results[i])}：{allAmount:F1}/min");
                     }
                     for (int i = 0; i + 1 < rp.Items.Length; i += 2)
                     {
-                        double allAmount = rp.Items[i + 1] * machineRatio;
+                        double allAmount = rp.Items[i + 1] * roundsPerMinute;
                         inputs[rp.Items[i]] = inputs.GetValueOrDefault(rp.Items[i]) + allAmount;
                         _analysisLines.Add($"    消耗 {ItemName(rp.Items[i])}：{allAmount:F1}/min");
                     }
