@@ -975,8 +975,6 @@ namespace DSPBlueprintTools
         private static void SetP(BlueprintBuilding b, Vector3 v) { b.localOffset_x = R4(v.x); b.localOffset_y = R4(v.y); b.localOffset_z = R4(v.z); }
         private static void SetP2(BlueprintBuilding b, Vector3 v) { b.localOffset_x2 = R4(v.x); b.localOffset_y2 = R4(v.y); b.localOffset_z2 = R4(v.z); }
         private static float BeltLen(BlueprintBuilding b) { return Vector3.Distance(P(b), P2(b)); }
-        private static float CellDist(BlueprintBuilding a, BlueprintBuilding b) { return Vector3.Distance(P(a), P(b)); }
-        private static float CellDistOf(BlueprintBuilding a, BlueprintBuilding b) { return Vector3.Distance(P(a), P(b)); }
 
         /// <summary>
         /// Copies style and parameters only. The caller must set positions, and links are set later
