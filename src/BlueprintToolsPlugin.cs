@@ -639,7 +639,7 @@ namespace DSPBlueprintTools
                 float longestBelt = 0f;
                 foreach (var b in belts)
                 {
-                    float len = Vector3.Distance(new Vector3(b.localOffset_x, b.localOffset_y, b.localOffset_z), new Vector3(b.localOffset_x2, b.localOffset_y2, b.localOffset_z2));
+                    float len = BeltLen(b);
                     if (len > longestBelt) longestBelt = len;
                 }
                 // If any belt is longer than 1.05, the blueprint already contains merged belts.
@@ -1038,7 +1038,7 @@ namespace DSPBlueprintTools
                 if (IsBelt(b))
                 {
                     belts++;
-                    float wlen = Vector3.Distance(new Vector3(b.localOffset_x, b.localOffset_y, b.localOffset_z), new Vector3(b.localOffset_x2, b.localOffset_y2, b.localOffset_z2));
+                    float wlen = BeltLen(b);
                     if (wlen < 0.0001f) zeroLength++;
                     if (wlen < minLen) minLen = wlen;
                     if (wlen > maxLen) maxLen = wlen;
